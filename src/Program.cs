@@ -4,7 +4,6 @@ using ALVEDOR.Serverdienste.bnNetArchivOcrService.Settings;
 using Alvedor.bnNETServiceBasics.Extensions;
 using Topshelf;
 using Topshelf.Autofac;
-using Topshelf.NLog;
 
 namespace ALVEDOR.Serverdienste.bnNetArchivOcrService
 {

@@ -1,0 +1,39 @@
+// Stand-in for the logging part of the maker's library Alvedor.bnNETServiceBasics, which is not
+// available here: the log calls are handed on to NLog under the service's name.
+using System;
+using ALVEDOR.Logging;
+using NLog;
+
+namespace Alvedor.bnNETServiceBasics.Logging.Contracts
+{
+    public interface IServiceBasicsLogger : ALVEDOR.Logging.ILogger
+    {
+    }
+
+    public class ServiceBasicsLogger : IServiceBasicsLogger
+    {
+        private readonly Logger _logger;
+
+        public ServiceBasicsLogger(string name)
+        {
+            _logger = LogManager.GetLogger(name);
+        }
+
+        public void LogTrace(string message) => _logger.Trace(message);
+
+        public void LogDebug(string message) => _logger.Debug(message);
+
+        public void LogInfo(string message) => _logger.Info(message);
+
+        // With arguments the message is an NLog message template, without them it is written as it is.
+        public void LogWarning(string message, params object[] args)
+        {
+            if (args.Length == 0)
+                _logger.Warn(message);
+            else
+                _logger.Warn(message, args);
+        }
+
+        public void LogError(Exception exception, string message) => _logger.Error(exception, message);
+    }
+}
