@@ -78,7 +78,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Infrastructure
             _logger.LogInfo($"{_serviceSettings.ServiceName} wird beendet...");
 
             // True waits for running jobs, so Stop can block until a current OCR run completes.
-            _sched.Shutdown(true);
+            _sched.Shutdown(true).GetAwaiter().GetResult();
 
             return true;
         }
