@@ -1,0 +1,2 @@
+create table ArchivDateiBlob (Id int primary key, fkArchive int, fkArchivFilesRevision int, ErstelltAm datetime, OcrText ntext, TexterkennungDatum datetime);
+insert into ArchivDateiBlob values (41, 4, 101, '2015-06-01 10:00:00', null, null);
