@@ -1,5 +1,6 @@
 using System;
 using System.Data.SqlClient;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using Autofac;
@@ -22,8 +23,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
 
         public Installation()
         {
-            if (Directory.Exists(Folder))
-                Directory.Delete(Folder, true);
+            Process.Start(new ProcessStartInfo("rm", "-rf " + Folder) { UseShellExecute = false }).WaitForExit();
             _server = new TdsServer(0, Folder + "data");
             var source = Repository + "stubs/bnwin/";
             foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
