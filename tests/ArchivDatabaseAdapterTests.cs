@@ -10,20 +10,15 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
     public class ArchivDatabaseAdapterTests : IDisposable
     {
         private readonly Installation _installation = new Installation();
-        private readonly IContainer _container = Installation.BuildContainer();
 
-        public void Dispose()
-        {
-            _container.Dispose();
-            _installation.Dispose();
-        }
+        public void Dispose() => _installation.Dispose();
 
-        private DtoArchiv Archiv(int id) => _container.Resolve<ArchivDatabaseAdapter>().LoadArchive().Single(a => a.Id == id);
+        private DtoArchiv Archiv(int id) => _installation.Container.Resolve<ArchivDatabaseAdapter>().LoadArchive().Single(a => a.Id == id);
 
         [Fact]
         public void LoadArchive_GivesTheArchivesByAttributeThenNewestId()
         {
-            var archive = _container.Resolve<ArchivDatabaseAdapter>().LoadArchive()
+            var archive = _installation.Container.Resolve<ArchivDatabaseAdapter>().LoadArchive()
                 .Select(a => (a.Id, a.Typ, a.Attribut));
 
             Assert.Equal(new[]
@@ -38,7 +33,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
         [Fact]
         public void EnumerateRelatedFiles_GivesTheBlobsWithoutText_NewestFirst()
         {
-            var relatedFiles = _container.Resolve<ArchivDatabaseAdapter>().EnumerateRelatedFiles(Archiv(1));
+            var relatedFiles = _installation.Container.Resolve<ArchivDatabaseAdapter>().EnumerateRelatedFiles(Archiv(1));
 
             Assert.Equal(new[] { (13, 103), (12, 102), (11, 101) }, relatedFiles);
         }
@@ -50,13 +45,13 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
             _installation.Execute("ArchivAlt", "insert into ArchivDateiBlob values (@p0, @p1, @p2, @p3)", 51, 5, 101, DateTime.Now);
             var archiv = new DtoArchiv { Id = 5, Name = "Archiv 2000", Pfad = "SQL;" + _installation.ConnectionString("ArchivAlt") };
 
-            Assert.Empty(_container.Resolve<ArchivDatabaseAdapter>().EnumerateRelatedFiles(archiv));
+            Assert.Empty(_installation.Container.Resolve<ArchivDatabaseAdapter>().EnumerateRelatedFiles(archiv));
         }
 
         [Fact]
         public void UpdateRevision_StoresTextAndDate_AndTheBlobIsDone()
         {
-            var adapter = _container.Resolve<ArchivDatabaseAdapter>();
+            var adapter = _installation.Container.Resolve<ArchivDatabaseAdapter>();
 
             adapter.UpdateRevision(Archiv(1), 12, "Lieferschein");
 
@@ -68,10 +63,10 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
         [Fact]
         public void LogIsAlive_WritesTheHeartbeat_AlsoOverAnEarlierOne()
         {
-            _container.Resolve<GrunddatAdapter>().LogIsAlive();
+            _installation.Container.Resolve<GrunddatAdapter>().LogIsAlive();
             _installation.Execute("bnGrddaten", "update GrdFelde set GrdInhalt = @p0 where GrdNummer = @p1", "alt", "AlvedorOcrErkennung");
 
-            _container.Resolve<GrunddatAdapter>().LogIsAlive();
+            _installation.Container.Resolve<GrunddatAdapter>().LogIsAlive();
 
             Assert.Equal(1, _installation.Execute("bnGrddaten", "select count(*) from GrdFelde where GrdNummer = @p0", "AlvedorOcrErkennung"));
             Assert.EndsWith("@" + Environment.MachineName, (string)_installation.Execute("bnGrddaten", "select GrdInhalt from GrdFelde where GrdNummer = @p0", "AlvedorOcrErkennung"));

@@ -36,13 +36,13 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
                     File.Copy(file, copy);
             }
             _server.RunScripts(Folder + "bnwin/sql");
+            Container = (IContainer)typeof(Program).GetMethod("BuildContainer", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
         }
 
         /// <summary>
         /// The service's own container, as Program builds it.
         /// </summary>
-        public static IContainer BuildContainer() =>
-            (IContainer)typeof(Program).GetMethod("BuildContainer", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+        public IContainer Container { get; }
 
         public string ConnectionString(string database) =>
             $"Data Source=127.0.0.1,{_server.Port};Initial Catalog={database};User ID=bnwin;Password=bnwin";
@@ -67,6 +67,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
 
         public void Dispose()
         {
+            Container.Dispose();
             SqlConnection.ClearAllPools();
             _server.Dispose();
         }

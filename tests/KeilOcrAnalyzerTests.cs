@@ -16,7 +16,6 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
     {
         private const string Keil = Installation.Folder + "Keil/";
         private readonly Installation _installation = new Installation();
-        private readonly IContainer _container = Installation.BuildContainer();
 
         public KeilOcrAnalyzerTests()
         {
@@ -36,11 +35,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
         [DllImport("libc")]
         private static extern int symlink(string target, string link);
 
-        public void Dispose()
-        {
-            _container.Dispose();
-            _installation.Dispose();
-        }
+        public void Dispose() => _installation.Dispose();
 
         [Fact]
         public async Task AnalyzePdfDocument_GivesTheResultOfKeil()
@@ -55,7 +50,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
                 File.WriteAllText(Keil + "Ergebnis/Rechnung.pdf", "Ergebnis");
             });
 
-            var analysis = Task.Run(() => _container.Resolve<KeilOcrAnalyzer>().AnalyzePdfDocument(pdf));
+            var analysis = Task.Run(() => _installation.Container.Resolve<KeilOcrAnalyzer>().AnalyzePdfDocument(pdf));
 
             Assert.Same(analysis, await Task.WhenAny(analysis, Task.Delay(TimeSpan.FromSeconds(30))));
             Assert.Equal("Ergebnis", File.ReadAllText(await analysis));
@@ -67,7 +62,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
         {
             var image = Installation.Folder + "bnwin/Archiv/102/Lieferschein.png";
 
-            Assert.Equal(image, _container.Resolve<KeilOcrAnalyzer>().AnalyzePdfDocument(image));
+            Assert.Equal(image, _installation.Container.Resolve<KeilOcrAnalyzer>().AnalyzePdfDocument(image));
             Assert.True(File.Exists(image));
             Assert.Empty(Directory.GetFiles(Keil + "Scan"));
         }

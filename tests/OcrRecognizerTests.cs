@@ -12,18 +12,13 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
     {
         private const string Pdf = Installation.Folder + "bnwin/Archiv/101/Rechnung.pdf";
         private readonly Installation _installation = new Installation();
-        private readonly IContainer _container = Installation.BuildContainer();
 
-        public void Dispose()
-        {
-            _container.Dispose();
-            _installation.Dispose();
-        }
+        public void Dispose() => _installation.Dispose();
 
         [Fact]
         public void ExtractFilesToTempDirectoryByArchivRevisionId_GivesCopiesOfTheRevisionsFiles()
         {
-            var file = Assert.Single(_container.Resolve<ArchivWrapper>().ExtractFilesToTempDirectoryByArchivRevisionId(101));
+            var file = Assert.Single(_installation.Container.Resolve<ArchivWrapper>().ExtractFilesToTempDirectoryByArchivRevisionId(101));
 
             Assert.Equal("Rechnung.pdf", Path.GetFileName(file));
             Assert.NotEqual(Path.GetFullPath(Pdf), Path.GetFullPath(file));
@@ -33,7 +28,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
         [Fact]
         public void Analyze_GivesTheWordsOfAPdf()
         {
-            var (success, text) = _container.Resolve<OcrRecognizer>().Analyze(Pdf);
+            var (success, text) = _installation.Container.Resolve<OcrRecognizer>().Analyze(Pdf);
 
             Assert.True(success);
             Assert.Equal("Rechnung Nummer 4711\nBetrag 120 Euro", text);
@@ -49,7 +44,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
             else
                 _installation.Execute("bnGrddaten", "update GrdFelde set GrdInhalt = @p0 where GrdNummer = @p1", settings, "bnNetArchiv");
 
-            Assert.Equal((true, ""), _container.Resolve<OcrRecognizer>().Analyze(Pdf));
+            Assert.Equal((true, ""), _installation.Container.Resolve<OcrRecognizer>().Analyze(Pdf));
         }
 
         [Theory]
@@ -60,7 +55,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
             var file = Installation.Folder + name;
             File.WriteAllText(file, "kein Bild");
 
-            Assert.Equal((success, ""), _container.Resolve<OcrRecognizer>().Analyze(file));
+            Assert.Equal((success, ""), _installation.Container.Resolve<OcrRecognizer>().Analyze(file));
         }
     }
 }

@@ -8,20 +8,15 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
     public class TextErkennungServiceTests : IDisposable
     {
         private readonly Installation _installation = new Installation();
-        private readonly IContainer _container = Installation.BuildContainer();
 
-        public void Dispose()
-        {
-            _container.Dispose();
-            _installation.Dispose();
-        }
+        public void Dispose() => _installation.Dispose();
 
         [Fact]
         public void VerarbeiteArchive_SkipsADeletedArchive()
         {
             _installation.Execute("Archiv", "update Archive set Attribut = @p0 where ID = @p1", 2, 1);
 
-            _container.Resolve<TextErkennungService>().VerarbeiteArchive();
+            _installation.Container.Resolve<TextErkennungService>().VerarbeiteArchive();
 
             Assert.IsType<DBNull>(_installation.OcrText("ArchivAktiv", 11));
         }
@@ -30,7 +25,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
         public void VerarbeiteArchive_ProcessesTheInactiveArchive_AfterAnActiveArchiveWithoutPendingBlobs()
         {
             _installation.Execute("ArchivAktiv", "delete from ArchivDateiBlob where OcrText is null");
-            var service = _container.Resolve<TextErkennungService>();
+            var service = _installation.Container.Resolve<TextErkennungService>();
 
             service.VerarbeiteArchive();
 
@@ -41,7 +36,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
         [Fact]
         public void VerarbeiteArchive_LeavesTheInactiveArchive_AfterAnActiveArchiveWithBlobs()
         {
-            var service = _container.Resolve<TextErkennungService>();
+            var service = _installation.Container.Resolve<TextErkennungService>();
 
             service.VerarbeiteArchive();
 

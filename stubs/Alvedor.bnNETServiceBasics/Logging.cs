@@ -25,14 +25,8 @@ namespace Alvedor.bnNETServiceBasics.Logging.Contracts
 
         public void LogInfo(string message) => _logger.Info(message);
 
-        // With arguments the message is an NLog message template, without them it is written as it is.
-        public void LogWarning(string message, params object[] args)
-        {
-            if (args.Length == 0)
-                _logger.Warn(message);
-            else
-                _logger.Warn(message, args);
-        }
+        // With arguments the message is an NLog message template; without, NLog writes it as it is.
+        public void LogWarning(string message, params object[] args) => _logger.Warn(message, args);
 
         public void LogError(Exception exception, string message) => _logger.Error(exception, message);
     }
