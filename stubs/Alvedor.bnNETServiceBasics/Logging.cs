@@ -1,7 +1,6 @@
 // Stand-in for the logging part of the maker's library Alvedor.bnNETServiceBasics, which is not
 // available here: the log calls are handed on to NLog under the service's name.
 using System;
-using ALVEDOR.Logging;
 using NLog;
 
 namespace Alvedor.bnNETServiceBasics.Logging.Contracts
