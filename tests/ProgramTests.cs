@@ -27,7 +27,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
             _installation.Dispose();
         }
 
-        private void Start(bool withUser = true)
+        private void Start(string withoutSetting = null)
         {
             Directory.CreateDirectory(ServiceFolder);
             foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
@@ -35,8 +35,8 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
             var config = XDocument.Load(ServiceFolder + "bnNetArchivOcrService.exe.config");
             var settings = config.Root.Element("appSettings").Elements().ToDictionary(e => (string)e.Attribute("key"));
             settings["BnWinDirectory"].SetAttributeValue("value", Installation.Folder + "bnwin");
-            if (!withUser)
-                settings["BnWinBenutzer"].Remove();
+            if (withoutSetting != null)
+                settings[withoutSetting].Remove();
             config.Save(ServiceFolder + "bnNetArchivOcrService.exe.config");
 
             var startInfo = new ProcessStartInfo("mono", ServiceFolder + "bnNetArchivOcrService.exe")
@@ -89,11 +89,13 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
             Assert.Contains("Rechnung Nummer 4711", (string)_installation.OcrText("ArchivInaktiv", 21));
         }
 
-        [Fact]
-        public void WithoutBnWinBenutzer_TheOcrRunFails_AndStoresNothing()
+        [Theory]
+        [InlineData("BnWinBenutzer")]
+        [InlineData("BnWinDirectory")]
+        public void WithoutARequiredSetting_TheOcrRunFails_AndStoresNothing(string setting)
         {
-            Start(withUser: false);
-            WaitForLog("BnWinBenutzer not set.");
+            Start(withoutSetting: setting);
+            WaitForLog(setting + " not set.");
 
             Assert.IsType<DBNull>(_installation.OcrText("ArchivAktiv", 11));
             Assert.Null(_installation.Execute("bnGrddaten", "select GrdInhalt from GrdFelde where GrdNummer = @p0", "AlvedorOcrErkennung"));

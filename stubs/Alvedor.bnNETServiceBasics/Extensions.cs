@@ -20,12 +20,13 @@ namespace Alvedor.bnNETServiceBasics.Extensions
         }
 
         /// <summary>
-        /// The installation directory is read from the app settings under the given key.
+        /// The installation directory is read from the app settings under the given key; a missing
+        /// key leaves it null, for the service's own settings to report.
         /// </summary>
         public static ContainerBuilder RegisterBnWinPathConfig(this ContainerBuilder builder, string appSettingsKey)
         {
             var path = ConfigurationManager.AppSettings[appSettingsKey];
-            BnWinWrapper.InstallationDirectory = path.EndsWith("\\") ? path : path + "\\";
+            BnWinWrapper.InstallationDirectory = path == null || path.EndsWith("\\") ? path : path + "\\";
             return builder;
         }
 

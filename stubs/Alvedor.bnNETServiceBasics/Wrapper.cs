@@ -73,17 +73,23 @@ namespace Alvedor.bnNETServiceBasics.Wrapper.Basics
 
     public class clsBnNetGrdSrv : IDisposable
     {
-        private readonly string _connectionString;
+        private readonly ILogger _logger;
+        private readonly BasicsWrapper _basicsWrapper;
 
         public clsBnNetGrdSrv(ILogger logger, BasicsWrapper basicsWrapper)
         {
-            _connectionString = new SqlConnectionService(logger)
-                .GetConnnectionstring(basicsWrapper.GetDbConnectionstring(DatebaseFamily.bnGrddaten));
+            _logger = logger;
+            _basicsWrapper = basicsWrapper;
         }
 
+        /// <summary>
+        /// The connection string is read here, not when the instance is created.
+        /// </summary>
         public void SchreibenDirekt(string feld, string wert, FeldType feldType)
         {
-            using (var connection = new SqlConnection(_connectionString))
+            var connectionString = new SqlConnectionService(_logger)
+                .GetConnnectionstring(_basicsWrapper.GetDbConnectionstring(DatebaseFamily.bnGrddaten));
+            using (var connection = new SqlConnection(connectionString))
             {
                 connection.Open();
                 using (var command = connection.CreateCommand())
