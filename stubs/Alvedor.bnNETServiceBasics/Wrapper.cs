@@ -30,7 +30,7 @@ namespace Alvedor.bnNETServiceBasics.Wrapper.BaseClasses
     public abstract class BnWinWrapper : IDisposable
     {
         /// <summary>
-        /// Set by RegisterBnWinPathConfig, always with a trailing backslash.
+        /// Set by RegisterBnWinPathConfig, with a trailing backslash; null when the key is missing.
         /// </summary>
         internal static string InstallationDirectory;
 
