@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -37,11 +38,27 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
 
         public void Dispose() => _installation.Dispose();
 
+        /// <summary>
+        /// The directory watches that this process holds, one inotify line each in /proc.
+        /// </summary>
+        private static int Watches() => Directory.GetFiles("/proc/self/fdinfo").Sum(fd =>
+        {
+            try
+            {
+                return File.ReadLines(fd).Count(line => line.StartsWith("inotify wd:"));
+            }
+            catch (IOException)
+            {
+                return 0;
+            }
+        });
+
         [Fact]
         public async Task AnalyzePdfDocument_GivesTheResultOfKeil()
         {
             var pdf = Installation.Folder + "Rechnung.pdf";
             File.Copy(Installation.Folder + "bnwin/Archiv/101/Rechnung.pdf", pdf);
+            var watches = Watches();
             var keil = Task.Run(() =>
             {
                 while (!File.Exists(Keil + "Scan/Rechnung.pdf"))
@@ -55,6 +72,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Tests
             Assert.Same(analysis, await Task.WhenAny(analysis, Task.Delay(TimeSpan.FromSeconds(30))));
             Assert.Equal("Ergebnis", File.ReadAllText(await analysis));
             Assert.False(File.Exists(pdf));
+            Assert.Equal(watches, Watches());
         }
 
         [Fact]

@@ -49,8 +49,8 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Services
             }
             // The watchers exist and raise events before the move below, so a result written right
             // after the move is not missed.
-            var resultWatcher = new FileSystemWatcher(_settings.OcrErrorDirectory);
-            var errorWatcher = new FileSystemWatcher(_settings.OcrResultDirectory);
+            using var resultWatcher = new FileSystemWatcher(_settings.OcrErrorDirectory);
+            using var errorWatcher = new FileSystemWatcher(_settings.OcrResultDirectory);
             var done = false;
             var newFileName = string.Empty;
             resultWatcher.EnableRaisingEvents = true;
