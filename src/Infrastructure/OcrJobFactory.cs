@@ -42,8 +42,9 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Infrastructure
             catch (Exception e)
             {
                 _logger.LogError(e, e.Message);
-                // Rethrown after logging, so the scheduler sees the failure; the child scope is
-                // not disposed on this path.
+                // Rethrown after logging, so the scheduler sees the failure; the child scope and
+                // what it resolved are disposed first, as no ReturnJob follows.
+                childLifetimeScope.Dispose();
                 throw;
             }
         }
