@@ -56,6 +56,8 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Services
             // The service must exist and be Running at the moment of the check; stopped or pending
             // counts as not installed.
             var isInstalled = svc is { Status: ServiceControllerStatus.Running };
+            foreach (var service in svcs)
+                service.Dispose();
             _logger.LogDebug($"Prüfung des Dienstes \"BarcodeOCR\": {isInstalled}");
             return isInstalled;
         }
