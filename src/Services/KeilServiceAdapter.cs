@@ -55,9 +55,16 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Services
             var svc = svcs.FirstOrDefault(service => service.ServiceName == "BarcodeOCR");
             // The service must exist and be Running at the moment of the check; stopped or pending
             // counts as not installed.
-            var isInstalled = svc is { Status: ServiceControllerStatus.Running };
-            foreach (var service in svcs)
-                service.Dispose();
+            bool isInstalled;
+            try
+            {
+                isInstalled = svc is { Status: ServiceControllerStatus.Running };
+            }
+            finally
+            {
+                foreach (var service in svcs)
+                    service.Dispose();
+            }
             _logger.LogDebug($"Prüfung des Dienstes \"BarcodeOCR\": {isInstalled}");
             return isInstalled;
         }
