@@ -49,15 +49,15 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Services
             }
             // The watchers exist and raise events before the move below, so a result written right
             // after the move is not missed.
-            using var resultWatcher = new FileSystemWatcher(_settings.OcrErrorDirectory);
-            using var errorWatcher = new FileSystemWatcher(_settings.OcrResultDirectory);
+            using var errorWatcher = new FileSystemWatcher(_settings.OcrErrorDirectory);
+            using var resultWatcher = new FileSystemWatcher(_settings.OcrResultDirectory);
             var done = false;
             var newFileName = string.Empty;
-            resultWatcher.EnableRaisingEvents = true;
             errorWatcher.EnableRaisingEvents = true;
+            resultWatcher.EnableRaisingEvents = true;
             _logger.LogDebug("Filesystem-Watcher for  " + fileInfo.Name + " ist initialisiert.");
-            resultWatcher.Created += ActionAfterWork;
             errorWatcher.Created += ActionAfterWork;
+            resultWatcher.Created += ActionAfterWork;
             _logger.LogDebug("Kopiere \"" + fileInfo.Name + "\" in das In-Verzeichnis von Keil-OCR.");
             // Plain concatenation, so OcrScanDirectory has to end with a directory separator.
             var targetFile = _settings.OcrScanDirectory + fileInfo.Name;
@@ -81,8 +81,8 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Services
                     done = true;
                 }
             }
-            resultWatcher.Created -= ActionAfterWork;
             errorWatcher.Created -= ActionAfterWork;
+            resultWatcher.Created -= ActionAfterWork;
             return newFileName;
 
             // Runs on a watcher thread and sets the captured locals that the polling loop reads.
