@@ -33,8 +33,8 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Wrapper.Archiv
          _logger.LogTrace("ArchivLuceneAdapterWrapper.GetOcrTextForFile(" + filename + ", " + extension + ", " + ocrText + ", " + exceptionText + ")");
          // The by-ref types are needed for GetMethod to match the signature (string, string, ref
          // string, ref string).
-         var typeArchivSrv = new[] { typeof(string), typeof(string), typeof(string).MakeByRefType(), typeof(string).MakeByRefType() };
-         MethodInfo ocrExtractDokument = _typeLucene.GetMethod("ocrExtractDokument", typeArchivSrv);
+         var parameterTypes = new[] { typeof(string), typeof(string), typeof(string).MakeByRefType(), typeof(string).MakeByRefType() };
+         MethodInfo ocrExtractDokument = _typeLucene.GetMethod("ocrExtractDokument", parameterTypes);
          var parameters = new object[] { filename, extension, ocrText, exceptionText };
          // The target is null because the method is static. A null result means no method with
          // this signature was found.

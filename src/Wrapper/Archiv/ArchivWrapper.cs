@@ -43,8 +43,8 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Wrapper.Archiv
 
          // Init signature is (directory, login info, own base data, ref string). The fourth
          // argument is passed as "extern"; whatever is written back is not read.
-         var typeArchivSrv = new[] { typeof(string), typeof(string), typeof(bool), typeof(string).MakeByRefType() };
-         MethodInfo initMethod = _typeArchivSrv.GetMethod("Init", typeArchivSrv);
+         var parameterTypes = new[] { typeof(string), typeof(string), typeof(bool), typeof(string).MakeByRefType() };
+         MethodInfo initMethod = _typeArchivSrv.GetMethod("Init", parameterTypes);
          var parameters = new object[] { settings.BnWinDirectory, settings.LoginInfo, settings.BnWinEigeneGrunddaten, "extern" };
          object result = initMethod?.Invoke(_archivSrv, parameters);
          // Null means Init was not found with this signature. A false result only logs a warning
