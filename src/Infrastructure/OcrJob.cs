@@ -41,7 +41,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Infrastructure
             try
             {
                 _logger.LogDebug("Protokolliere Aktivität des Dienstes");
-                _grunddatAdapter!.LogIsAlive();
+                _grunddatAdapter.LogIsAlive();
                 _logger.LogDebug("Verarbeite Archive");
                 _textErkennungService.VerarbeiteArchive();
                 // Read by OcrJobFactory.ReturnJob to decide whether the process exits.

@@ -38,10 +38,9 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Infrastructure
             _logger.LogTrace($"{nameof(OcrServiceControl)}.{nameof(Start)}({hostControl})");
             _logger.LogInfo($"{_serviceSettings.ServiceName} wird gestartet...");
 
-            var sf = new StdSchedulerFactory();
             // Blocks on the async factory call, because Topshelf expects Start to return
             // synchronously.
-            _sched = sf.GetScheduler().Result;
+            _sched = new StdSchedulerFactory().GetScheduler().Result;
             // Must be set before any job is scheduled or fired, so that OcrJob gets its
             // dependencies from the injected factory.
             _sched.JobFactory = _jobFactory;

@@ -27,8 +27,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Services
             var conStr = _basicsWrapper.GetDbConnectionstring(DatebaseFamily.Archiv);
             if (!conStr.StartsWith("sql", StringComparison.CurrentCultureIgnoreCase))
                 throw new InvalidOperationException("Archives-Database is no Sql-database!");
-            var connStr = GetConnnectionstring(conStr);
-            return connStr;
+            return GetConnnectionstring(conStr);
         }
 
         /// <summary>
