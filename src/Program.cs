@@ -82,7 +82,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService
          builder.RegisterServiceConsoleDependencies();
          builder.RegisterUpdaterDependencies();
 
-         builder.RegisterBasicAlvedorServiceInternals("AlvedorOcrErkennung");
+         builder.RegisterBasicAlvedorServiceInternals(TextKonstanten.ProgramName);
 
          return builder.Build();
       }

@@ -3,7 +3,8 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService
     static class TextKonstanten
     {
         /// <summary>
-        /// Matches the job group literal used in OcrServiceControl.
+        /// The job group in OcrServiceControl, the name of the basic service internals and the
+        /// base-data field of the heartbeat.
         /// </summary>
         public const string ProgramName = "AlvedorOcrErkennung";
     }

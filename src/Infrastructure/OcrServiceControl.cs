@@ -45,7 +45,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Infrastructure
             // dependencies from the injected factory.
             _sched.JobFactory = _jobFactory;
             var job = JobBuilder.Create<OcrJob>()
-              .WithIdentity("OcrJob", "AlvedorOcrErkennung")
+              .WithIdentity("OcrJob", TextKonstanten.ProgramName)
               .Build();
 
             // First run five seconds after start, then every ten minutes with no end; a run
@@ -61,10 +61,10 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Infrastructure
 
             // Update and console jobs share the OCR group name; they are all registered before
             // Start, so nothing fires early.
-            _updateServiceControl.ScheduleAsync(_sched, "AlvedorOcrErkennung").GetAwaiter().GetResult();
+            _updateServiceControl.ScheduleAsync(_sched, TextKonstanten.ProgramName).GetAwaiter().GetResult();
 
             // Serverausgabe
-            _serviceConsoleDataServiceControl.Schedule(_sched, "AlvedorOcrErkennung");
+            _serviceConsoleDataServiceControl.Schedule(_sched, TextKonstanten.ProgramName);
 
             _sched.Start();
 

@@ -24,7 +24,7 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Services
         {
             _logger.LogTrace("GrunddatAdapter.LogIsAlive()");
             var info = DateTime.Now.ToString(CultureInfo.CurrentCulture) + "@" + Environment.MachineName;
-            _clsBnNetGrdSrv.SchreibenDirekt("AlvedorOcrErkennung", info, FeldType.Zeichenkette);
+            _clsBnNetGrdSrv.SchreibenDirekt(TextKonstanten.ProgramName, info, FeldType.Zeichenkette);
         }
 
         public void Dispose()
