@@ -62,8 +62,8 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Services
       {
          _logger.LogTrace($"{nameof(ArchivDatabaseAdapter)}.{nameof(EnumerateRelatedFiles)}({dtoArchiv})");
 
-         string connection = _sqlConnectionService.GetConnnectionstring(dtoArchiv.Pfad);
-         using(SqlConnection sqlConnection = new SqlConnection(connection))
+         string connectionstring = _sqlConnectionService.GetConnnectionstring(dtoArchiv.Pfad);
+         using(SqlConnection sqlConnection = new SqlConnection(connectionstring))
          {
             sqlConnection.Open();
             using (SqlCommand command = sqlConnection.CreateCommand())
@@ -101,8 +101,8 @@ namespace ALVEDOR.Serverdienste.bnNetArchivOcrService.Services
       public void UpdateRevision(DtoArchiv dtoArchiv, int archivBlobId, string text)
       {
          _logger.LogTrace($"{nameof(ArchivDatabaseAdapter)}.{nameof(UpdateRevision)}({dtoArchiv}, {archivBlobId}, text)");
-         string connection = _sqlConnectionService.GetConnnectionstring(dtoArchiv.Pfad);
-         using (SqlConnection sqlConnection = new SqlConnection(connection))
+         string connectionstring = _sqlConnectionService.GetConnnectionstring(dtoArchiv.Pfad);
+         using (SqlConnection sqlConnection = new SqlConnection(connectionstring))
          {
             sqlConnection.Open();
             using (SqlCommand command = sqlConnection.CreateCommand())
